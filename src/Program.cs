@@ -49,8 +49,8 @@ namespace CRMAssocManyToMany
                 }
                 else
                 {
-                    foreach (string arg in args)
-                        arg.Replace("\"", "");
+                    for (int i = 0; i < args.Length; i++)
+                        args[i] = args[i].Replace("\"", "");
 
                     CrmService crmService = GetCrmService(args);
                     MetadataService metadataService = GetMetadataService(args);

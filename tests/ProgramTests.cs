@@ -97,6 +97,10 @@ namespace CRMAssocManyToMany.Tests
 
             Assert.Equal(Links("OrgA"), Lines("a.txt"));
             Assert.Contains(Links("OrgA").Length + " Associations Processed with 0 Errors", output);
+
+            // Quote characters left in the arguments are removed before they are used.
+            Job("export", "\\\"OrgA\\\"", "lead", "contact", "\\\"quoted.txt\\\"");
+            Assert.Equal(Links("OrgA"), Lines("quoted.txt"));
         }
 
         [Fact]

@@ -121,7 +121,7 @@ namespace CRMAssocManyToMany
 
             // Code to read the App. Settings File Values
             service.Url = string.Format(Properties.Settings.Default.MetadataServicePath, args[ServerUrl]);
-            service.CrmAuthenticationTokenValue = token; ;
+            service.CrmAuthenticationTokenValue = token;
             // Sends credentials with the first request instead of waiting for an authentication
             // challenge.
             service.PreAuthenticate = true;
